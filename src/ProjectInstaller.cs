@@ -47,7 +47,7 @@ namespace Service
             {
                 using (RegistryKey registry = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true))
                 {
-                    registry.DeleteValue("WelreRelTrayApp");
+                    registry.DeleteValue("WelreRelTrayApp", false);
                 }
 
                 using (RegistryKey registry = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager", true))
@@ -123,6 +123,10 @@ namespace Service
                 var authUserNTAccount = (NTAccount)authUser.Translate(typeof(NTAccount));
                 string ANONYMOUS = authUserNTAccount.ToString();
 
+                var localSystem = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+                var localSystemNTAccount = (NTAccount)localSystem.Translate(typeof(NTAccount));
+                string LOCALSYSTEM = localSystemNTAccount.ToString();    // Account the service runs as
+
                 try
                 {
                     string hostName = Environment.MachineName;
@@ -144,7 +148,7 @@ namespace Service
                     else
                     {
                         ServiceController serviceStatus = new ServiceController("MSMQ");    
-                        serviceStatus.WaitForStatus(ServiceControllerStatus.Running);    // Wait till service is running
+                        serviceStatus.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));    // Wait till service is running, at most 30 seconds
                
                         if (!System.Messaging.MessageQueue.Exists(hostName + queueName))
                         {
@@ -152,9 +156,9 @@ namespace Service
                         }
 
                         System.Messaging.MessageQueue myQueue = new System.Messaging.MessageQueue(hostName + queueName);
-                        myQueue.SetPermissions(EVERYONE, System.Messaging.MessageQueueAccessRights.ReceiveMessage);
+                        myQueue.SetPermissions(LOCALSYSTEM, System.Messaging.MessageQueueAccessRights.ReceiveMessage);
                         myQueue.SetPermissions(EVERYONE, System.Messaging.MessageQueueAccessRights.WriteMessage);
-                        myQueue.SetPermissions(ANONYMOUS, System.Messaging.MessageQueueAccessRights.WriteMessage);
+                        myQueue.SetPermissions(ANONYMOUS, System.Messaging.MessageQueueAccessRights.WriteMessage, System.Messaging.AccessControlEntryType.Revoke);
                         myQueue.Close();
                     }
                 }
