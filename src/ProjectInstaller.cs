@@ -55,9 +55,9 @@ namespace Service
                     string[] OldEntries = (String[])registry.GetValue("PendingFileRenameOperations") ?? new string[0];
                     String[] NewEntries = new string[OldEntries.Length + 4];
                     int i = 0;
-                    foreach (string entries in OldEntries)
+                    foreach (string entry in OldEntries)
                     {
-                        NewEntries[i++] = entries;
+                        NewEntries[i++] = entry;
                     }
                     NewEntries[i++] = @"\??\C:\WINDOWS\System32\WelreRelADSPasswordManager.dll";
                     NewEntries[i++] = "";
@@ -99,11 +99,11 @@ namespace Service
         public override void Install(IDictionary savedState)
         {
             base.Install(savedState);
-            String tempDir = Context.Parameters["targetdir"];
-            Logger("Password Sync Agent installed at " + tempDir);
+            String targetDir = Context.Parameters["targetdir"];
+            Logger("Password Sync Agent installed at " + targetDir);
 
             SQLiteDataBase sql = new SQLiteDataBase();
-            sql.AddInstallDir(tempDir);
+            sql.AddInstallDir(targetDir);
         }
 
         public ProjectInstaller()
@@ -119,9 +119,9 @@ namespace Service
                 var everyoneNTAccount = (NTAccount)everyone.Translate(typeof(NTAccount));
                 string EVERYONE = everyoneNTAccount.ToString();
 
-                var authUser = new SecurityIdentifier(WellKnownSidType.AnonymousSid, null);
-                var authUserNTAccount = (NTAccount)authUser.Translate(typeof(NTAccount));
-                string ANONYMOUS = authUserNTAccount.ToString();
+                var anonymous = new SecurityIdentifier(WellKnownSidType.AnonymousSid, null);
+                var anonymousNTAccount = (NTAccount)anonymous.Translate(typeof(NTAccount));
+                string ANONYMOUS = anonymousNTAccount.ToString();
 
                 var localSystem = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
                 var localSystemNTAccount = (NTAccount)localSystem.Translate(typeof(NTAccount));
@@ -147,8 +147,8 @@ namespace Service
                     }
                     else
                     {
-                        ServiceController serviceStatus = new ServiceController("MSMQ");    
-                        serviceStatus.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));    // Wait till service is running, at most 30 seconds
+                        ServiceController msmqService = new ServiceController("MSMQ");    
+                        msmqService.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));    // Wait till service is running, at most 30 seconds
                
                         if (!System.Messaging.MessageQueue.Exists(hostName + queueName))
                         {
