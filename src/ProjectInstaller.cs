@@ -186,7 +186,6 @@ namespace Service
         {
             try
             {
-                string serviceName = service.ServiceName;
                 using (ServiceController scc = new ServiceController(service.ServiceName))
                 {
                     scc.Start();
