@@ -29,8 +29,8 @@ namespace Service
             {
                 base.Uninstall(mySavedState);
 
-                EvdezaService obj = new EvdezaService();
-                obj.invalidateKey();
+                EvdezaService evdezaService = new EvdezaService();
+                evdezaService.invalidateKey();
 
                 handleRegistryKey();
 
