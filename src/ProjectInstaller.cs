@@ -194,7 +194,7 @@ namespace Service
             }
             catch (Exception e1)
             {
-                using (StreamWriter sw = new StreamWriter(@"C:\\Windows\\Temp\\Service_Installation_Log.txt", true))
+                using (StreamWriter sw = new StreamWriter(@"C:\Windows\Temp\Service_Installation_Log.txt", true))
                 {
                     sw.WriteLine("From serviceInstaller_AfterInstall: " + e1.Message);
                 }
